@@ -240,6 +240,19 @@ public class Api:IDisposable
         if (snapshot.ApiVersion != 1) throw new Exception("Unsupported API version.");
         return snapshot;
     }
+    /// <summary>
+    /// Saves workspace.json only after every image is written, so a broken download leaves a
+    /// folder that Store.Load skips.
+    /// </summary>
+    public async Task<Workspace> Download(int id)
+    {
+        var snapshot = await Snapshot(id);
+        var w = new Workspace { Server = Connection.Server, Base = snapshot, Entries = Store.Clone(snapshot.Entries), Order = Store.RunningOrder(snapshot.Entries) };
+        foreach (var e in snapshot.Entries) Store.Write(Store.Image(w, e), await http.GetByteArrayAsync(e.ImageUrl));
+        if (!string.IsNullOrEmpty(snapshot.Club.LogoUrl)) Store.Write(Store.Logo(w.Server, snapshot.Club.Id), await http.GetByteArrayAsync(snapshot.Club.LogoUrl));
+        Store.Save(w);
+        return w;
+    }
     public async Task<string> Upload(Workspace w)
     {
         var changes=new List<Dictionary<string,object?>>();
