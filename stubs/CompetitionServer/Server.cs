@@ -48,12 +48,12 @@ public static class Server
         var route = Regex.Match(request.Query["api"].ToString(), @"^v1/competitions(?:/(\d+)(/results)?)?$");
         if (!route.Success) return Error(404, "Unknown API route.");
         var images = $"{request.Scheme}://{request.Host}/images/";
-        var club = data["club"]!.DeepClone().AsObject();
-        club["logo_url"] = images + (string)club["logo"]!;
-        club.Remove("logo");
         var competitions = data["competitions"]!.AsArray();
         var post = route.Groups[2].Success;
         if (request.Method != (post ? "POST" : "GET")) return Error(405, "Method not allowed.");
+        var club = data["club"]!.DeepClone().AsObject();
+        club["logo_url"] = images + (string)club["logo"]!;
+        club.Remove("logo");
         if (!route.Groups[1].Success)
             return Results.Json(new JsonObject { ["api_version"] = 1, ["club"] = club, ["competitions"] = new JsonArray(competitions.Select(c => c!["competition"]!.DeepClone()).ToArray()) });
         var competition = competitions.FirstOrDefault(c => (int)c!["competition"]!["id"]! == int.Parse(route.Groups[1].Value));

@@ -11,7 +11,7 @@ namespace OfflineScoring.Tests;
 public abstract class TempRoot : IDisposable
 {
     protected TempRoot() => Store.Root = Path.Combine(Path.GetTempPath(), "offline-scoring-" + Guid.NewGuid().ToString("N"));
-    public virtual void Dispose() { if (Directory.Exists(Store.Root)) Directory.Delete(Store.Root, true); }
+    public void Dispose() { if (Directory.Exists(Store.Root)) Directory.Delete(Store.Root, true); }
 
     /// <summary>A downloaded competition as Api.Download builds it: two sections, Gold once each.</summary>
     protected static Workspace Sample(int scoreMax)
