@@ -44,7 +44,7 @@ var awardBar=new UniformGrid{Rows=1,HorizontalAlignment=HorizontalAlignment.Stre
 foreach(var award in main.Current.Base.Awards){var button=Chip(award.Name,()=>{chosen=chosen==award.Name?null:award.Name;note.Text=chosen==null?"Select an image to preview.":$"Drag the award onto an image, or click an image to allocate {award.Name}.";Render();});awardButtons[award.Name]=button;button.Margin=new Thickness(3);button.PreviewMouseMove+=(_,e)=>{if(e.LeftButton==MouseButtonState.Pressed)DragDrop.DoDragDrop(button,award.Name,DragDropEffects.Copy);};awardBar.Children.Add(button);}
 // An empty string means removal mode, so the next image click calls Allocate with "" and clears
 // its award.
-awardBar.Children.Add(Chip("Remove award",()=>{chosen="";note.Text="Select the image whose award should be cleared.";}));
+awardBar.Children.Add(Chip("Remove award",()=>{chosen="";note.Text="Select the image whose award should be cleared.";Render();}));
 var removal=new Border{Child=new TextBlock{Text="🗑 Drop here to remove award",TextAlignment=TextAlignment.Center},Padding=new Thickness(10),Margin=new Thickness(3),BorderBrush=Brushes.Gray,BorderThickness=new Thickness(1),AllowDrop=true};
 // Only data in the custom removal format counts here. It holds the entry id, which is looked up
 // again in the current rows.

@@ -222,9 +222,9 @@ public class Api:IDisposable
         using var request=new HttpRequestMessage(body==null?HttpMethod.Get:HttpMethod.Post, Connection.Server+"?api="+Uri.EscapeDataString(route));
         if(body!=null){request.Content=new ByteArrayContent(body);request.Content.Headers.ContentType=new MediaTypeHeaderValue("application/json");}
         using var response=await http.SendAsync(request); var bytes=await response.Content.ReadAsByteArrayAsync();
-        // Uses the JSON "error" text when the body parses; otherwise the message stays the status
-        // code.
-        if(!response.IsSuccessStatusCode){string message="Server returned HTTP "+(int)response.StatusCode;try{message=JsonDocument.Parse(bytes).RootElement.GetProperty("error").GetString()??message;}catch(JsonException){}throw new ApiException(response.StatusCode,message);}
+        // Uses the JSON "error" text when the body holds one; otherwise the message stays the
+        // status code.
+        if(!response.IsSuccessStatusCode){string message="Server returned HTTP "+(int)response.StatusCode;try{message=JsonDocument.Parse(bytes).RootElement.GetProperty("error").GetString()??message;}catch(Exception){}throw new ApiException(response.StatusCode,message);}
         return bytes;
     }
     public async Task<Listing> List()

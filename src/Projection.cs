@@ -169,9 +169,10 @@ public class Projection : Window
     {
         if (closed)
             return;
-        // Closing always goes through Stop, so an unsaved score blocks it.
+        // Closing always goes through Stop, so an unsaved score blocks it. Stop runs after this
+        // event, because a window cannot be closed again while it is closing.
         e.Cancel = true;
-        Stop();
+        _ = Dispatcher.InvokeAsync(Stop);
     }
     public void Stop()
     {
