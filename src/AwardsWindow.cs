@@ -83,7 +83,7 @@ photos.Children.Clear();var entries=FilteredEntries();
 var availableWidth=photoScroll.ViewportWidth>0?photoScroll.ViewportWidth:Math.Max(200,(ActualWidth>0?ActualWidth:Width)-60);
 var availableHeight=photoScroll.ViewportHeight>0?photoScroll.ViewportHeight:Math.Max(120,(ActualHeight>0?ActualHeight:Height)-280);
 int columns;double imageHeight;
-if(size.SelectedIndex<=0){var fit=FitImages(entries.Count,availableWidth,availableHeight);columns=fit.Item1;imageHeight=fit.Item2;}
+if(size.SelectedIndex<=0)(columns,imageHeight)=FitImages(entries.Count,availableWidth,availableHeight);
 else{var chosenSize=size.SelectedIndex-1;columns=new[]{10,8,6,4}[chosenSize];imageHeight=Math.Clamp(availableHeight*new[]{.096,.144,.208,.272}[chosenSize],new[]{51.2,80,112,144}[chosenSize],new[]{104.0,176.0,256.0,336.0}[chosenSize]);}
 // Uses the same 14 px per-cell overhead as FitImages so the columns fit the wrap width.
 var width=Math.Max(40,(availableWidth-columns*14)/columns);var overlayHeight=authors.IsChecked==true?52.0:36.0;
@@ -105,7 +105,7 @@ else badge.SizeChanged+=delegate{var w=badge.ActualWidth;var h=badge.ActualHeigh
 badge.Effect=new DropShadowEffect{BlurRadius=6,ShadowDepth=3,Opacity=.75};badge.PreviewMouseMove+=delegate(object _,MouseEventArgs e){if(e.LeftButton==MouseButtonState.Pressed)DragDrop.DoDragDrop(badge,new DataObject("clubmanager-award-removal",entry.Id),DragDropEffects.Move);};grid.Children.Add(badge);}
 var preview=new Button{Content=grid,Padding=new Thickness(0),BorderThickness=new Thickness(0),Background=Brushes.Transparent,ToolTip=cell+" · "+entry.Title+" · "+(entry.Score?.ToString()??"Unscored")};
 // null previews the image, "" clears its award, and any other value allocates that award.
-preview.Click+=delegate{if(chosen!=null)Allocate(entry,chosen!);else Preview(entry.Id);};
+preview.Click+=delegate{if(chosen!=null)Allocate(entry,chosen);else Preview(entry.Id);};
 var menu=new ContextMenu();var openItem=new MenuItem{Header="Preview image"};openItem.Click+=delegate{Preview(entry.Id);};menu.Items.Add(openItem);
 var clearItem=new MenuItem{Header="Clear award",IsEnabled=entry.AwardName!=""};clearItem.Click+=delegate{Allocate(entry,"");};menu.Items.Add(clearItem);preview.ContextMenu=menu;
 var border=new Border{Child=preview,Background=Brushes.Black,BorderBrush=new SolidColorBrush(Color.FromRgb(61,83,99)),BorderThickness=new Thickness(2),CornerRadius=new CornerRadius(7),Margin=new Thickness(5),AllowDrop=true};

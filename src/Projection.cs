@@ -222,11 +222,11 @@ public class Projection : Window
         {
             Key.D0 or Key.D1 or Key.D2 or Key.D3 or Key.D4
                 or Key.D5 or Key.D6 or Key.D7 or Key.D8 or Key.D9
-                => ((int)e.Key - (int)Key.D0).ToString(),
+                => (e.Key - Key.D0).ToString(),
             Key.NumPad0 or Key.NumPad1 or Key.NumPad2 or Key.NumPad3
                 or Key.NumPad4 or Key.NumPad5 or Key.NumPad6 or Key.NumPad7
                 or Key.NumPad8 or Key.NumPad9
-                => ((int)e.Key - (int)Key.NumPad0).ToString(),
+                => (e.Key - Key.NumPad0).ToString(),
             Key.Oem4 => "[",
             Key.Oem6 => "]",
             _ => e.Key.ToString().ToLowerInvariant(),
