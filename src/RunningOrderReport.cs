@@ -45,25 +45,25 @@ public static class RunningOrderReport
         // 99,999,999), which the pair loop below relies on.
         if (entryId < 1 || entryId > 89_999_999) throw new ArgumentOutOfRangeException(nameof(entryId),
             "This ID cannot be represented by an eight-digit print label.");
-        string d = (10_000_000 + entryId).ToString(CultureInfo.InvariantCulture);
-        string[] l = { "00110", "10001", "01001", "11000", "00101", "10100", "01100", "00011", "10010", "01010" };
+        string digits = (10_000_000 + entryId).ToString(CultureInfo.InvariantCulture);
+        string[] patterns = { "00110", "10001", "01001", "11000", "00101", "10100", "01100", "00011", "10010", "01010" };
         // Start guard. Even indexes are always bars and odd indexes are spaces.
-        var w = new System.Collections.Generic.List<int> { 1, 1, 1, 1 };
+        var widths = new List<int> { 1, 1, 1, 1 };
         // Digits go in pairs: the first sets the five bars, the second the five interleaved
         // spaces.
         for (int i = 0; i < 8; i += 2)
-            for (int j = 0; j < 5; j++) { w.Add(l[d[i] - '0'][j] == '1' ? 3 : 1); w.Add(l[d[i + 1] - '0'][j] == '1' ? 3 : 1); }
+            for (int j = 0; j < 5; j++) { widths.Add(patterns[digits[i] - '0'][j] == '1' ? 3 : 1); widths.Add(patterns[digits[i + 1] - '0'][j] == '1' ? 3 : 1); }
         // Stop guard. The total is 81 modules: 4, plus 8 digits × 9, plus 5.
-        w.AddRange(new[] { 3, 1, 1 });
-        return w.ToArray();
+        widths.AddRange(new[] { 3, 1, 1 });
+        return widths.ToArray();
     }
 
     public static string Barcode(int entryId)
     {
         // x starts at 10 to leave a left quiet zone. Only even-index widths become rects; odd ones
         // just advance x.
-        int x = 10; var bars = new StringBuilder(); int[] w = BarcodeWidths(entryId);
-        for (int i = 0; i < w.Length; i++) { if (i % 2 == 0) bars.Append($"<rect x=\"{x}\" y=\"0\" width=\"{w[i]}\" height=\"40\"/>"); x += w[i]; }
+        int x = 10; var bars = new StringBuilder(); int[] widths = BarcodeWidths(entryId);
+        for (int i = 0; i < widths.Length; i++) { if (i % 2 == 0) bars.Append($"<rect x=\"{x}\" y=\"0\" width=\"{widths[i]}\" height=\"40\"/>"); x += widths[i]; }
         // The 101-unit viewBox (81 modules plus 10 on each side) is stretched to 25.654mm in CSS,
         // which is 0.254mm per module, so changing the module count means updating both.
         return $"<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 {x + 10} 40\" role=\"img\" aria-label=\"Barcode {10_000_000 + entryId}\" preserveAspectRatio=\"none\"><rect width=\"100%\" height=\"100%\" fill=\"white\"/><g fill=\"black\">{bars}</g></svg>";
